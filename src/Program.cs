@@ -42,6 +42,9 @@ namespace RockBand3DeluxeLauncher {
                     MessageBox.Show("An update is being installed. The launcher will reopen when it finishes.", "Updating Rock Band 3 Deluxe");
                     return 0;
                 }
+                // Windows reports the screen's DPI, which ResponsiveWindow.S scales by, only to a
+                // DPI-aware process.
+                SetProcessDPIAware();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // Render modes take their output path from args[1] and return without running a

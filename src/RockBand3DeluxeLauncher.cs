@@ -215,7 +215,11 @@ public static class ControllerDevices {
         if(p[0]=="axis")return p.Length==4&&i<16&&int.TryParse(p[2],out start)&&int.TryParse(p[3],out end)&&start>=-32768&&start<=32767&&(end==-32768||end==32767)&&start!=end;
         return false;
     }
-    public static string Validate(Dictionary<string, string> bindings,string instrument = "guitar") {
+    /// <summary>
+    /// Controls.Validate passes its own key check and display for keyboard bindings.
+    /// </summary>
+    public static string Validate(Dictionary<string, string> bindings,string instrument = "guitar",Func<string,bool> valid = null,Func<string,string> display = null) {
+        valid=valid??ValidBinding;display=display??Display;
         string[] isolated={"green","red","yellow","blue","orange","start"};
         // The indexer throws if a key is missing, so bindings should come from Normalize.
         foreach(var name in isolated)if(string.IsNullOrEmpty(bindings[name]))return "Assign an input to "+Controls.ForInstrument(instrument).First(a=>a.Id==name).Label+".";
@@ -226,7 +230,7 @@ public static class ControllerDevices {
         }
         var owner=new Dictionary<string,ControlAction>();
         foreach(var action in Controls.ForInstrument(instrument)) {
-            string value=bindings[action.Id]; if(!ValidBinding(value))return "Assign a valid input to "+action.Label+".";
+            string value=bindings[action.Id]; if(!valid(value))return "Assign a valid input to "+action.Label+".";
             if(value=="")continue;
             var parts=value.Split(':');
             // An axis is keyed by index and direction only, so "axis:2:0:32767" and
@@ -235,7 +239,7 @@ public static class ControllerDevices {
             ControlAction previous;
             // A shared input is only rejected when the two actions have different Output values.
             // Actions that produce the same output may reuse one input.
-            if(owner.TryGetValue(key,out previous)&&previous.Output!=action.Output)return Display(value)+" is assigned to both "+previous.Label+" and "+action.Label+".";
+            if(owner.TryGetValue(key,out previous)&&previous.Output!=action.Output)return display(value)+" is assigned to both "+previous.Label+" and "+action.Label+".";
             owner[key]=action;
         }
         return null;
