@@ -13,7 +13,7 @@ xvfb() { if [ -n "$DISPLAY" ]; then "$@"; else xvfb-run -a -s "-screen 0 1280x10
 case "$1" in
 test)
     cd "$tests"
-    xvfb mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" RockBand3DeluxeLauncher.Tests.dll -noshadow -parallel none ;;
+    xvfb timeout 1200 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" RockBand3DeluxeLauncher.Tests.dll -noshadow -parallel none ;;
 start)
     mkdir -p releases
     python3 stubs/release-server.py releases 8765 & server=$!
