@@ -6,12 +6,11 @@ address from RB3DX_UPDATES_URL, e.g. http://127.0.0.1:8765/releases.
 
     release-server.py FOLDER PORT                 serve the folder
     release-server.py package APP TAG FOLDER      write FOLDER/RockBand3DeluxeLauncher-TAG.zip from
-                                                  the built launcher in APP, with its manifest
+                                                  the launcher's own files in APP, with its manifest
 """
 import hashlib, http.server, json, os, re, sys, zipfile
 
-FILES = ["RockBand3DeluxeLauncher.exe", "RockBand3DeluxeLauncher.exe.config", "game-files.json", "libwin32.so",
-         "runtime/rockband3deluxe.exe", "runtime/beatles-input.dll", "runtime/rb3-content.exe"]
+FILES = ["RockBand3DeluxeLauncher.exe", "RockBand3DeluxeLauncher.exe.config", "game-files.json"]
 
 
 def sha256(path):
