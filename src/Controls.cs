@@ -50,15 +50,14 @@ public static class Controls {
     /// The rules of ControllerDevices.Validate, for key names.
     /// </summary>
     public static string Validate(Dictionary<string, string> bindings, string instrument = "guitar") {
-        return ControllerDevices.Validate(bindings, instrument, key => string.IsNullOrEmpty(key) || KeyNames.Contains(key), Display);
+        return ControllerDevices.Validate(bindings, instrument, IsKey, Display);
     }
+    static bool IsKey(string key) { return string.IsNullOrEmpty(key) || KeyNames.Contains(key); }
     /// <summary>
-    /// One flag holding every action in Actions order as id=key, joined by ';'. For drums, whammy
-    /// and solo are always written empty.
+    /// One flag holding the bindings as ControllerDevices.Serialize writes them, under the key rules.
     /// </summary>
     public static IEnumerable<string> Arguments(Dictionary<string, string> keys, string instrument) {
-        string error = Validate(keys, instrument); if (error != null) throw new ArgumentException(error);
-        return new[] { "--keyboard_bindings=" + string.Join(";", Actions.Select(a => a.Id + "=" + (instrument == "drums" && (a.Id == "whammy" || a.Id == "solo") ? "" : keys[a.Id]))) };
+        return new[] { "--keyboard_bindings=" + ControllerDevices.Serialize(keys, instrument, IsKey, Display) };
     }
 }
 }

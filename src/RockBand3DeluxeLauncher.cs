@@ -216,7 +216,7 @@ public static class ControllerDevices {
         return false;
     }
     /// <summary>
-    /// Controls.Validate passes its own key check and display for keyboard bindings.
+    /// Controls passes its own key check and display for keyboard bindings, here and to Serialize.
     /// </summary>
     public static string Validate(Dictionary<string, string> bindings,string instrument = "guitar",Func<string,bool> valid = null,Func<string,string> display = null) {
         valid=valid??ValidBinding;display=display??Display;
@@ -255,8 +255,8 @@ public static class ControllerDevices {
         for(int a=0;a<Math.Min(before.AxisCount,now.AxisCount);a++)if(Math.Abs(now.Axes[a]-before.Axes[a])>14000)return "axis:"+a+":"+before.Axes[a]+":"+(now.Axes[a]>before.Axes[a]?32767:-32768);
         return null;
     }
-    public static string Serialize(Dictionary<string, string> bindings,string instrument = "guitar") {
-        string error=Validate(bindings,instrument);if(error!=null)throw new ArgumentException(error);
+    public static string Serialize(Dictionary<string, string> bindings,string instrument = "guitar",Func<string,bool> valid = null,Func<string,string> display = null) {
+        string error=Validate(bindings,instrument,valid,display);if(error!=null)throw new ArgumentException(error);
         // Every action is written in Controls.Actions order as id=binding, joined by ';'. For
         // drums, whammy and solo are always written empty.
         return string.Join(";",Controls.Actions.Select(a=>a.Id+"="+((instrument=="drums"&&(a.Id=="whammy"||a.Id=="solo"))?"":bindings[a.Id])));
