@@ -141,7 +141,7 @@ public sealed class LauncherForm : ResponsiveWindow {
         frets = new Frets(); body.Controls.Add(frets);
         controlsSummary = AddLabel(body, "", Rectangle.Empty, 9, FontStyle.Regular, Muted);
         volumeLabel = AddLabel(body, "Volume", Rectangle.Empty, 10, FontStyle.Regular, Muted);
-        volumeText = AddLabel(body, settings.Volume + "%", Rectangle.Empty, 10, FontStyle.Bold, TextColor); volumeText.TextAlign = ContentAlignment.MiddleRight;
+        volumeText = AddLabel(body, Math.Max(0, Math.Min(100, settings.Volume)) + "%", Rectangle.Empty, 10, FontStyle.Bold, TextColor); volumeText.TextAlign = ContentAlignment.MiddleRight;
         // Clamps the stored volume to the slider's 0–100 range.
         volume = new GlassSlider { Value = Math.Max(0, Math.Min(100, settings.Volume)) };
         volume.ValueChanged += delegate { volumeText.Text = volume.Value + "%"; };
