@@ -32,7 +32,9 @@ namespace RockBand3DeluxeLauncher {
                 if (args.Length >= 3 && args[0] == "--launch-once") {
                     CheckResult ready = GameFiles.Check(args[2]);
                     if (!ready.Ready) { File.WriteAllText(args[1], ready.Message); return 2; }
-                    var process = GameFiles.Start(new Settings { XexPath = args[2] }, ready.Root);
+                    // Starts from the saved settings, which Start writes back with this xex.
+                    Settings saved = GameFiles.LoadSettings(); saved.XexPath = args[2];
+                    var process = GameFiles.Start(saved, ready.Root);
                     File.WriteAllText(args[1], process.Id.ToString());
                     return 0;
                 }

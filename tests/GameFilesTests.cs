@@ -72,6 +72,7 @@ public class GameFilesTests {
         Assert.Equal(2, Launcher.Run("--self-test", report, Path.Combine(game, "default.xex")));
         Assert.Contains("ready=False\nmessage=Missing game files: gen/main_xbox.hdr.", File.ReadAllText(report));
 
+        GameFiles.WriteJson(GameFiles.SettingsPath, new Settings { XexPath = Launcher.Xex, Width = 1920 });
         Assert.Equal(0, Launcher.Run("--launch-once", report, Launcher.Xex));
         using (var game0 = Process.GetProcessById(int.Parse(File.ReadAllText(report)))) {
             string log = Directory.GetFiles(Path.Combine(GameFiles.AppRoot, "logs"), "game-*.log").OrderBy(File.GetLastWriteTimeUtc).Last();
@@ -80,6 +81,7 @@ public class GameFilesTests {
             game0.Kill();
         }
         Launcher.Until(() => Process.GetProcessesByName("rockband3deluxe").Length == 0);
+        Assert.Equal(1920, GameFiles.LoadSettings().Width);
     }
 
     static void Stop(Process game, string signal) { Process.Start("kill", signal + " " + game.Id).WaitForExit(); }
