@@ -65,9 +65,10 @@ namespace RockBand3DeluxeLauncher {
                 Application.Run(new LauncherForm(args.Length > 1 && args[0] == "--xex" ? args[1] : null, false));
                 return 0;
             } catch (Exception error) {
-                // For any "--" option with a second argument, the full exception text goes into
-                // that file instead of a dialog, so scripted runs do not block.
-                if (args.Length > 1 && args[0].StartsWith("--")) File.WriteAllText(args[1], error.ToString());
+                // For any "--" option but --xex with a second argument, the full exception text goes
+                // into that file instead of a dialog, so scripted runs do not block. --xex names the
+                // game file, which must not be overwritten.
+                if (args.Length > 1 && args[0].StartsWith("--") && args[0] != "--xex") File.WriteAllText(args[1], error.ToString());
                 else MessageBox.Show(error.Message, "Rock Band 3 Deluxe PC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }

@@ -82,6 +82,12 @@ public class GameFilesTests {
         }
         Launcher.Until(() => Process.GetProcessesByName("rockband3deluxe").Length == 0);
         Assert.Equal(1920, GameFiles.LoadSettings().Width);
+
+        // With no display the window fails to open, and the game file that --xex names stays as it was.
+        string xex = Path.Combine(CopyOfGame(), "default.xex"), display = Environment.GetEnvironmentVariable("DISPLAY");
+        Environment.SetEnvironmentVariable("DISPLAY", null);
+        try { Launcher.Run("--xex", xex); } finally { Environment.SetEnvironmentVariable("DISPLAY", display); }
+        Assert.True(GameFiles.Check(xex).Ready);
     }
 
     static void Stop(Process game, string signal) { Process.Start("kill", signal + " " + game.Id).WaitForExit(); }
