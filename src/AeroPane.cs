@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System;
-using System.Drawing;
 
 namespace RockBand3DeluxeLauncher {
     /// <summary>

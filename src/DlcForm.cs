@@ -1,5 +1,4 @@
-using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Linq; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms;
-using System.Net.NetworkInformation; using System.Security.Policy; using System.Runtime.Serialization; using System.Runtime.Serialization.Json; using System.Security.Cryptography; using System.Windows.Forms.VisualStyles;using System.Runtime.InteropServices; using System.Diagnostics; using System.IO.Compression;
+using System; using System.Drawing; using System.IO; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms;
 
 namespace RockBand3DeluxeLauncher {
     // Imports Xbox 360 DLC packages into the same userdata root used by the launcher.
