@@ -21,7 +21,7 @@ public sealed class LauncherForm : ResponsiveWindow {
     GlassSlider volume;
     Button play;
     Button browse;
-    Button version;
+    Button updates;
     bool checkingUpdates;
     Frets frets;
     Label controlsSummary;
@@ -48,7 +48,7 @@ public sealed class LauncherForm : ResponsiveWindow {
     protected override void LayoutContent() {
         // Layout is skipped until the constructor has created the Updates button, which is among
         // the last controls made. Calls that arrive earlier would find other controls still null.
-        if (version == null) { return; }
+        if (updates == null) { return; }
         ChromeLayout();
         int m = S(26), gap = S(10), top = S(54), right = ClientSize.Width - m;
         Place(masthead, m, S(9), right - m - S(94), S(28));
@@ -59,13 +59,13 @@ public sealed class LauncherForm : ResponsiveWindow {
         if (wide) Place(art, m, top, artWidth, Math.Min(S(527), ClientSize.Height - top - m));
         int x = wide ? m + artWidth + S(32) : m; int width = ClientSize.Width - x - m;
         int bottom = ClientSize.Height - m - S(26), playTop = bottom - S(72);
-        version.Visible = width >= S(380);
+        updates.Visible = width >= S(380);
         Place(play, x, playTop, width, S(58));
         int workspaceWidth = width >= S(460) ? S(75) : S(60);
         Place(saves, x, bottom, workspaceWidth, S(26));
         Place(logs, x + workspaceWidth + S(8), bottom, workspaceWidth, S(26));
         Place(importDlc, x + (2 * (workspaceWidth + S(8))), bottom, S(112), S(26));
-        Place(version, x + width - S(114), bottom, S(114), S(26));
+        Place(updates, x + width - S(114), bottom, S(114), S(26));
         Place(body, x, top, width, Math.Max(S(80), playTop - top - S(12)));
         // Leaves room for the pane's vertical scrollbar. With a 17 px bar, 566 − 17 − 4 = 545,
         // which is at least 510, so resolution and both checkboxes share one row.
@@ -159,9 +159,9 @@ public sealed class LauncherForm : ResponsiveWindow {
         importDlc = MakeButton("Songs & DLC", Rectangle.Empty, false);
         ((AeroButton)importDlc).Link = true;
         importDlc.Click += delegate { using (var manager = new DlcForm(false)) manager.ShowDialog(this); }; Controls.Add(importDlc);
-        version = MakeButton("Updates", Rectangle.Empty, false);
-        ((AeroButton)version).Link = true;
-        version.Click += async delegate { await CheckUpdates(false); }; Controls.Add(version);
+        updates = MakeButton("Updates", Rectangle.Empty, false);
+        ((AeroButton)updates).Link = true;
+        updates.Click += async delegate { await CheckUpdates(false); }; Controls.Add(updates);
 
         RefreshControls();
         RefreshLayout();
@@ -183,7 +183,7 @@ public sealed class LauncherForm : ResponsiveWindow {
         // The startup silent check and a click on Updates can overlap. The flag lets only one run
         // at a time.
         if (checkingUpdates || IsDisposed) return;
-        checkingUpdates = true; version.Enabled = false; version.Text = "Checking…";
+        checkingUpdates = true; updates.Enabled = false; updates.Text = "Checking…";
         try {
             ReleaseInfo release = null;
             await Task.Run(() => { release = Updates.CheckLatest(); });
@@ -193,7 +193,7 @@ public sealed class LauncherForm : ResponsiveWindow {
             // Only a release tag newer than this build's own version string counts as an update. A
             // missing release counts as none.
             bool available = release != null && Updates.CompareVersions(release.Tag, "0.1.0-preview") > 0;
-            version.Text = available ? "Update available" : "Updates";
+            updates.Text = available ? "Update available" : "Updates";
             if (silent) return;
             if (!available) {
                 MessageBox.Show(this, release == null ? "There are no published releases yet." : "You have the latest release (v0.1.0-preview).", "Updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -213,11 +213,11 @@ public sealed class LauncherForm : ResponsiveWindow {
             // when the update finishes.
             Application.Exit();
         } catch (Exception ex) {
-            version.Text = "Updates"; if (!silent && !IsDisposed) MessageBox.Show(this, ex.Message + "\n\nYou can also download updates from https://updates.example/rb3deluxe-pcport/releases", "Could not update", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            updates.Text = "Updates"; if (!silent && !IsDisposed) MessageBox.Show(this, ex.Message + "\n\nYou can also download updates from https://updates.example/rb3deluxe-pcport/releases", "Could not update", MessageBoxButtons.OK, MessageBoxIcon.Information);
         } finally {
             // Runs after every path, including silent and early returns. Play is re-enabled only
             // if the last file check passed.
-            checkingUpdates = false; if (!IsDisposed) { version.Enabled = true; play.Enabled = check != null && check.Ready; }
+            checkingUpdates = false; if (!IsDisposed) { updates.Enabled = true; play.Enabled = check != null && check.Ready; }
         }
     }
 
